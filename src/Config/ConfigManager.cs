@@ -95,7 +95,7 @@ public sealed partial class ConfigManager : IHostedService, IDisposable
             Valid: false,
             Path: _configPath,
             LastReloadUtc: null,
-            LastStatus: "not_loaded",
+            LastReloadStatus: "not_loaded",
             Errors: Array.Empty<string>());
     }
 
@@ -646,7 +646,7 @@ public sealed partial class ConfigManager : IHostedService, IDisposable
             Valid: valid,
             Path: path,
             LastReloadUtc: lastReloadUtc,
-            LastStatus: lastStatus,
+            LastReloadStatus: lastStatus,
             Errors: errors is string[] arr ? arr : errors.ToArray());
     }
 

@@ -294,7 +294,7 @@ public sealed class HealthState
         return Path.Combine(AppContext.BaseDirectory, "solsarex.config.json");
     }
 
-    private static string ResolveDefaultLogDir()
+    internal static string ResolveDefaultLogDir()
     {
         var existing = Environment.GetEnvironmentVariable("SOLSAREX_REQUEST_LOG_DIR");
         if (!string.IsNullOrWhiteSpace(existing))

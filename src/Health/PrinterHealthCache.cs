@@ -69,9 +69,9 @@ public sealed class PrinterHealthCache : BackgroundService
                 var exists = !string.IsNullOrWhiteSpace(resolved);
 
                 result.Add(new PrinterSnapshot(
-                    Name: printer.Name.Trim(),
-                    ConfiguredDevice: configuredDevice,
-                    ResolvedDevice: resolved,
+                    LogicalName: printer.Name.Trim(),
+                    Configured: configuredDevice,
+                    Resolved: resolved,
                     Exists: exists));
             }
 

@@ -962,8 +962,8 @@ public sealed class MessageDispatcher
         // Only kitchen jobs carry a completion source; this method waits on it below, where true
         // means printed and false means cancelled.
         TaskCompletionSource<bool>? printConfirmationSource = isKitchenRole ? new TaskCompletionSource<bool>() : null;
-        // The job carries previews of the main, delta and full tickets. DeltaFirst is chosen when
-        // the delta is the main ticket, otherwise FullFirst. The delta action prints the delta
+        // The job carries previews of the main, delta and full tickets. Delta is chosen when
+        // the delta is the main ticket, otherwise Full. The delta action prints the delta
         // bytes when they exist, is a no-op when nothing changed, and is null otherwise. The full
         // action exists only for kitchen roles.
         var printJob = new PrintJobQueue.PrintJob(
@@ -980,7 +980,7 @@ public sealed class MessageDispatcher
             deltaReceiptPreviewText,
             fullReceiptPreviewText,
             printConfirmationSource,
-            allowDeltaKOT && effectiveRequest is not null ? PrintModePreference.DeltaFirst : PrintModePreference.FullFirst,
+            allowDeltaKOT && effectiveRequest is not null ? PrintModePreference.Delta : PrintModePreference.Full,
             isDeltaKOT && deltaReceiptBytes is not null
                 ? _ =>
                 {

@@ -7,8 +7,9 @@ using System.Text;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.Threading;
+#if NETFRAMEWORK
 using System.Windows.Forms;
-using SolsaRex.Service.Config;
+#endif
 
 namespace SolsaRex.Service.Printing;
 
@@ -114,10 +115,12 @@ internal static class PrintConfirmationDialog
         string? deltaPreviewText,
         string? fullPreviewText)
     {
+#if NETFRAMEWORK
         if (Environment.UserInteractive)
         {
             return ShowConfirmationCoreDetailed(role, printerName, summary, previewText, allowModeSelection, defaultMode, deltaPreviewText, fullPreviewText);
         }
+#endif
 
         // Two-process architecture for Windows Service (Session 0) isolation
         try
@@ -311,6 +314,7 @@ internal static class PrintConfirmationDialog
         public string? FullPreview { get; set; }
     }
 
+#if NETFRAMEWORK
     public static void RunAsPrintConfirmHelper(string requestPath, string resultPath)
     {
         Environment.ExitCode = HelperExitError;
@@ -461,6 +465,7 @@ internal static class PrintConfirmationDialog
             return (false, "error", $"Preview dialog failed: {ex.Message}", PrintModePreference.ConfigDefault);
         }
     }
+#endif
 
     private static bool TryParseHelperResult(string helperResult, out bool approved, out PrintModePreference selectedMode)
     {

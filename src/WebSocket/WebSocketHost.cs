@@ -10,7 +10,7 @@ using SolsaRex.Service.Messaging;
 using SolsaRex.Service.Printing;
 using SolsaRex.Service.Printing.Layout;
 namespace SolsaRex.Service.WebSocket;
-public sealed class WebSocketHost
+public sealed class WebSocketHost : IHostedService
 {
     private const string LocalhostPrefix = "http://localhost:6441/";
     private const string LoopbackPrefix = "http://127.0.0.1:6441/";
@@ -1603,20 +1603,20 @@ public sealed class WebSocketHost
         // Log preview text length to help debug empty/missing output from the receipt preview builder
         _logger.LogInformation("HandleTestPreviewAsync: generated preview text (length {Len})", previewText?.Length ?? 0);
         var confirmed = PrintConfirmationDialog.ShowConfirmationDetailed("KITCHEN", "TEST PRINTER", "Test preview from SolsaRex Config.", previewText);
-        _logger.LogInformation("HandleTestPreviewAsync: dialog result approved={Approved}, status={Status}", confirmed.Approved, confirmed.Status);
-        if (!confirmed.Approved && !string.Equals(confirmed.Status, "cancelled", StringComparison.OrdinalIgnoreCase))
+        _logger.LogInformation("HandleTestPreviewAsync: dialog result approved={Approved}, status={Status}", confirmed.approved, confirmed.status);
+        if (!confirmed.approved && !string.Equals(confirmed.status, "cancelled", StringComparison.OrdinalIgnoreCase))
         {
             _logger.LogError(
                 "HandleTestPreviewAsync: preview confirmation failed status={Status} message={Message}",
-                confirmed.Status,
-                confirmed.Message ?? string.Empty);
+                confirmed.status,
+                confirmed.message ?? string.Empty);
         }
         var resultJson = JsonSerializer.Serialize(
             new
             {
-                approved = confirmed.Approved,
-                status = confirmed.Status,
-                message = confirmed.Message
+                approved = confirmed.approved,
+                status = confirmed.status,
+                message = confirmed.message
             },
             _jsonOptions);
         context.Response.StatusCode = 200;

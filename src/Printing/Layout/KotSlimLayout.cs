@@ -119,7 +119,7 @@ internal sealed class KotSlimLayout : IReceiptLayout
                      width,
                      indexWidth,
                      qtyLabel,
-                     separator: true))
+                     addDivider: true))
         {
             yield return itemLine;
         }

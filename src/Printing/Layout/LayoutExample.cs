@@ -11,22 +11,22 @@ internal static class LayoutExample
         // The positional nulls fill the remaining constructor slots in order and leave those model
         // fields unset.
         var model = new ReceiptModel(
-            businessName: "MELVOTRO RETAIL",
-            invoiceNumber: "AS0008",
-            date: "25/01/2026 18:58",
+            BusinessName: "MELVOTRO RETAIL",
+            InvoiceNumber: "AS0008",
+            Date: "25/01/2026 18:58",
             null,
             null,
             null,
             null,
             null,
             null,
-            items: new List<ReceiptItem>
+            Items: new List<ReceiptItem>
             {
                 new("Coffee", "2", "250.00", "500.00"),
                 new("Sandwich", "1", "250.00", "250.00")
             },
             "TOTAL",
-            totalAmount: "750.00",
+            TotalAmount: "750.00",
             "BILL");
 
         var layout = new BillSlimLayout();
@@ -39,16 +39,16 @@ internal static class LayoutExample
         // Invoice and date are null here, so KotSlimLayout leaves those lines out. The total slots
         // are null because a kitchen ticket prints no totals.
         var model = new ReceiptModel(
-            businessName: "MELVOTRO KITCHEN",
+            BusinessName: "MELVOTRO KITCHEN",
             null,
             null,
-            tableLabel: "Table",
-            tableNumber: "T1",
-            orderNumber: "ORD-123",
-            serviceStaff: "John",
-            serviceStaffLabel: "Service",
-            serviceType: "Dine In",
-            items: new List<ReceiptItem>
+            TableLabel: "Table",
+            TableNumber: "T1",
+            OrderNumber: "ORD-123",
+            ServiceStaff: "John",
+            ServiceTypeLabel: "Service",
+            ServiceType: "Dine In",
+            Items: new List<ReceiptItem>
             {
                 new("Coffee", "2"),
                 new("Sandwich", "1")

@@ -1,9 +1,7 @@
 /*
- * Holds alignment options and a contract that builds layout lines from a receipt model at a given
- * width.
+ * Holds the alignment options of layout lines.
  */
 using System.Collections.Generic;
-using SolsaRex.Service.Printing.Models;
 
 namespace SolsaRex.Service.Printing.Layout;
 
@@ -12,9 +10,4 @@ internal enum Align
     Left,
     Center,
     Right
-}
-
-internal interface IReceiptLayout
-{
-    IEnumerable<LayoutLine> Build(ReceiptModel model, int width);
 }

@@ -6,8 +6,8 @@ namespace SolsaRex.Service.Printing.Layout;
 internal sealed record ReceiptItem(
     string Name,
     string Quantity,
-    string UnitPrice,
-    string LineTotal,
+    string? UnitPrice = null,
+    string? LineTotal = null,
     bool IsDetail = false,
     string? Description = null,
     string? Note = null

@@ -87,35 +87,35 @@ internal static class ReceiptModelBuilder
 
         var items = BuildItems(data, additionalNotes);
 
-        // LocationName is the only text field forced to a non-null value, and the role argument is
-        // stored as LayoutStyle.
+        // BusinessName is the only text field forced to a non-null value, and the role argument is
+        // stored as Role.
         return new ReceiptModel(
-            LocationName: locationName ?? string.Empty,
-            DocNumber: docNumber,
+            BusinessName: locationName ?? string.Empty,
+            InvoiceNumber: docNumber,
             Date: date,
             TableLabel: tableLabel,
-            TableName: tableName,
+            TableNumber: tableName,
             OrderNumber: orderNumber,
-            ServiceStaffName: staffName,
-            ServiceLabel: serviceLabel,
-            ServiceTypeName: serviceName,
+            ServiceStaff: staffName,
+            ServiceTypeLabel: serviceLabel,
+            ServiceType: serviceName,
             Items: items,
             TotalLabel: totalLabel,
-            FinalTotal: finalTotal,
-            LayoutStyle: role,
-            DocLabel: docLabel,
+            TotalAmount: finalTotal,
+            Role: role,
+            InvoiceLabel: docLabel,
             DateLabel: dateLabel,
             ServiceStaffLabel: staffLabel,
             HeaderText: headerText,
 
             CustomerLabel: customerLabel,
             CustomerName: customerName,
-            SalesLabel: salesLabel,
-            SalesName: salesName,
-            CommissionLabel: commLabel,
-            CommissionName: commName,
-            ProductLabel: productLabel,
-            QtyLabel: qtyLabel,
+            SalesPersonLabel: salesLabel,
+            SalesPersonName: salesName,
+            CommissionAgentLabel: commLabel,
+            CommissionAgentName: commName,
+            TableProductLabel: productLabel,
+            TableQtyLabel: qtyLabel,
 
             TicketLabel: ticketLabel,
             TicketNumber: ticketNumber,
@@ -172,11 +172,11 @@ internal static class ReceiptModelBuilder
             items.Add(new ReceiptItem(
                 Name: combinedName,
                 Quantity: quantity ?? string.Empty,
-                Price: string.IsNullOrWhiteSpace(unitPrice) ? null : unitPrice,
-                Subtotal: string.IsNullOrWhiteSpace(lineTotal) ? null : lineTotal,
-                IsNote: false,
+                UnitPrice: string.IsNullOrWhiteSpace(unitPrice) ? null : unitPrice,
+                LineTotal: string.IsNullOrWhiteSpace(lineTotal) ? null : lineTotal,
+                IsDetail: false,
                 Description: string.IsNullOrWhiteSpace(desc) ? null : desc!.Trim(),
-                SellLineNote: string.IsNullOrWhiteSpace(sellNote) ? null : sellNote!.Trim()));
+                Note: string.IsNullOrWhiteSpace(sellNote) ? null : sellNote!.Trim()));
         }
 
         if (!string.IsNullOrWhiteSpace(additionalNotes))
@@ -198,11 +198,11 @@ internal static class ReceiptModelBuilder
                 items.Add(new ReceiptItem(
                     Name: $"+ {note}",
                     Quantity: string.Empty,
-                    Price: null,
-                    Subtotal: null,
-                    IsNote: true,
+                    UnitPrice: null,
+                    LineTotal: null,
+                    IsDetail: true,
                     Description: null,
-                    SellLineNote: null));
+                    Note: null));
             }
         }
 
