@@ -11,10 +11,10 @@ namespace SolsaRex.Service.Printing.Layout;
 internal static class ColumnFormatter
 {
     /// <summary>
-    /// A numbered item line ("1)  Burger") starts at column 0, so its name stands in the column that
-    /// every other line of the item is indented to.
+    /// The number of a numbered item line ("1)  Burger"). Such a line starts at column 0, so its
+    /// name stands in the column that the item's other lines are indented to.
     /// </summary>
-    private static readonly Regex NumberedLine = new(@"^\d+\)");
+    private static readonly Regex NumberLabel = new(@"^\d+\) *");
 
     /// <summary>
     /// Returns the row as one string whose lines are joined by "\n". With a middle text, the line is
@@ -31,7 +31,10 @@ internal static class ColumnFormatter
             tail = (middle.Length < third ? middle.PadRight(third) : middle + " ") + tail.PadLeft(third);
         }
 
-        return string.Join("\n", Layout(left ?? string.Empty, tail, width, 0, 0));
+        left ??= string.Empty;
+        // A wrapped numbered item continues under its name, not under its number.
+        var label = NumberLabel.Match(left);
+        return string.Join("\n", Layout(left, tail, width, 0, label.Success ? Math.Min(label.Length, width - 1) : 0));
     }
 
     /// <summary>
@@ -44,7 +47,7 @@ internal static class ColumnFormatter
         width = Math.Max(1, width);
         indent = Math.Clamp(indent, 0, width - 1);
         left ??= string.Empty;
-        var firstColumn = NumberedLine.IsMatch(left) ? 0 : indent;
+        var firstColumn = NumberLabel.IsMatch(left) ? 0 : indent;
         return Layout(left, right ?? string.Empty, width, firstColumn, indent);
     }
 
