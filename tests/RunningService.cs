@@ -181,6 +181,7 @@ public sealed class RunningService : IAsyncDisposable
         }
 
         Run("xdotool", "windowfocus", "--sync", window);
+        await Task.Delay(300);
         foreach (var key in keys)
         {
             Run("xdotool", "key", key);
