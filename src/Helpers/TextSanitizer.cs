@@ -17,6 +17,10 @@ public static class TextSanitizer
     /// with only white space between them, end one line rather than leaving blank lines.
     /// </summary>
     private const char BlockBreak = '\u0001';
+    /// <summary>
+    /// Stands in for a br tag meanwhile, so that each br still ends a line of its own.
+    /// </summary>
+    private const char LineBreak = '\u0002';
 
     private static readonly Regex ScriptOrStyle = new(@"<(script|style)\b[^>]*>.*?</\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex LineBreakTag = new(@"<\s*br\b[^>]*>", RegexOptions.IgnoreCase);
@@ -34,10 +38,10 @@ public static class TextSanitizer
 
         var text = value.Replace("\r\n", "\n").Replace('\r', '\n');
         text = ScriptOrStyle.Replace(text, string.Empty);
-        text = LineBreakTag.Replace(text, "\n");
+        text = LineBreakTag.Replace(text, LineBreak.ToString());
         text = BlockTag.Replace(text, BlockBreak.ToString());
         text = AnyTag.Replace(text, string.Empty);
-        text = BlockBreakRun.Replace(text, "\n");
+        text = BlockBreakRun.Replace(text, "\n").Replace(LineBreak, '\n');
         // A decoded &nbsp; is printed as a plain space.
         text = WebUtility.HtmlDecode(text).Replace('\u00A0', ' ');
         text = SpaceRun.Replace(text, " ");

@@ -39,7 +39,7 @@ internal static class ColumnFormatter
 
     /// <summary>
     /// The lines of left, wrapped at width, with right flush right on the first line when it fits
-    /// beside it and on a line of its own otherwise. Wrapped lines continue at indent, and so does a
+    /// beside it and on a line of its own after them otherwise. Wrapped lines continue at indent, and so does a
     /// left text that is not a numbered item line.
     /// </summary>
     public static List<string> FormatLeftRightWrapped(string left, string right, int width, int indent)
@@ -54,14 +54,16 @@ internal static class ColumnFormatter
     private static List<string> Layout(string left, string tail, int width, int firstColumn, int restColumn)
     {
         var lines = new List<string>();
+        var paragraphs = left.Replace("\r\n", "\n").Split('\n');
+        // The right text stands beside the first line when that leaves room for the whole first
+        // line of the left text, or for at least half a line of it; else it gets a line of its own.
         var firstRoom = width - firstColumn - (tail.Length > 0 ? tail.Length + 1 : 0);
-        var tailBeside = tail.Length > 0 && firstRoom > 0;
+        var tailBeside = tail.Length > 0 && firstRoom > 0 && (firstRoom >= paragraphs[0].TrimEnd().Length || firstRoom * 2 >= width - firstColumn);
         if (!tailBeside)
         {
             firstRoom = width - firstColumn;
         }
 
-        var paragraphs = left.Replace("\r\n", "\n").Split('\n');
         foreach (var paragraph in paragraphs)
         {
             var text = paragraph.TrimEnd();
