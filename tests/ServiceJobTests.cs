@@ -119,6 +119,10 @@ public sealed class ServiceJobTests
         Assert.Contains("charPerLine 10", await refused.Content.ReadAsStringAsync());
         Assert.Contains("\"columns\"", File.ReadAllText(service.ConfigPath));
 
+        var whole = File.ReadAllText(service.ConfigPath).Replace("\"receiptPrinter\": \"RECEIPT\"", "\"receiptPrinter\": \"KOT\"");
+        Assert.Equal(HttpStatusCode.OK, (await service.Http.PostAsync("/config", Json(whole))).StatusCode);
+        Assert.Equal("KOT", ReceiptPrinterOf(service));
+
         var validation = JsonDocument.Parse(await (await service.Http.PostAsync("/config/validate", Json(broken))).Content.ReadAsStringAsync()).RootElement;
         Assert.False(validation.GetProperty("isValid").GetBoolean());
         Assert.Single(validation.GetProperty("errors").EnumerateArray());
