@@ -37,7 +37,7 @@ public sealed class RawPrinterTransport
                     var offset = 0;
                     while (offset < bytes.Length)
                     {
-                        var remaining = bytes.AsSpan(offset).ToArray();
+                        var remaining = offset == 0 ? bytes : bytes[offset..];
                         if (!WritePrinter(printer, remaining, remaining.Length, out var written) || written <= 0)
                         {
                             throw Failure("WritePrinter", deviceName);
