@@ -5,7 +5,8 @@
  *
  * The folder named by SOLSAREX_SPOOL_DIR holds one subfolder per installed printer, named as the
  * printer, with the printer's port name in a file "port" inside. Each RAW document becomes a new
- * file "<time>-<pid>-<n>.prn" in its printer's folder, holding exactly the bytes written. An
+ * file "<time>-<pid>-<n>.prn" in its printer's folder, holding exactly the bytes written; it is
+ * written as "<...>.tmp" and gets its name at EndDocPrinter, once the document is whole. An
  * unknown printer name fails as Windows does, with ERROR_INVALID_PRINTER_NAME (1801), and the
  * error code is left in errno, which .NET reads as the last Win32 error.
  *
@@ -53,6 +54,7 @@ typedef struct {
 
 typedef struct {
     char dir[4096];
+    char path[4200]; /* the open document's file, without its ".prn" or ".tmp" */
     int doc; /* file descriptor of the open document, or -1 */
 } Printer;
 
@@ -157,13 +159,14 @@ DWORD StartDocPrinterW(HANDLE hPrinter, DWORD Level, const DOC_INFO_1W *pDocInfo
 {
     Printer *printer = hPrinter;
     struct timespec now;
-    char path[4200];
+    char path[4300];
     if (!printer) return fail(ERROR_INVALID_HANDLE);
     if (Level != 1) return fail(ERROR_INVALID_LEVEL);
     if (!pDocInfo) return fail(ERROR_INVALID_PARAMETER);
     clock_gettime(CLOCK_REALTIME, &now);
     DWORD job = __atomic_add_fetch(&next_job, 1, __ATOMIC_SEQ_CST);
-    snprintf(path, sizeof path, "%s/%lld%09ld-%d-%u.prn", printer->dir, (long long)now.tv_sec, now.tv_nsec, (int)getpid(), job);
+    snprintf(printer->path, sizeof printer->path, "%s/%lld%09ld-%d-%u", printer->dir, (long long)now.tv_sec, now.tv_nsec, (int)getpid(), job);
+    snprintf(path, sizeof path, "%s.tmp", printer->path);
     printer->doc = open(path, O_WRONLY | O_CREAT | O_EXCL, 0644);
     return printer->doc < 0 ? 0 : job;
 }
@@ -195,11 +198,14 @@ BOOL EndPagePrinter(HANDLE hPrinter)
 BOOL EndDocPrinter(HANDLE hPrinter)
 {
     Printer *printer = hPrinter;
+    char from[4300], to[4300];
     if (!printer) return fail(ERROR_INVALID_HANDLE);
     if (printer->doc < 0) return fail(ERROR_SPL_NO_STARTDOC);
     close(printer->doc);
     printer->doc = -1;
-    return 1;
+    snprintf(from, sizeof from, "%s.tmp", printer->path);
+    snprintf(to, sizeof to, "%s.prn", printer->path);
+    return rename(from, to) == 0;
 }
 
 BOOL ClosePrinter(HANDLE hPrinter)
