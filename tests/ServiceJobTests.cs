@@ -164,6 +164,7 @@ public sealed class ServiceJobTests
         var requestId = Guid.NewGuid().ToString("N");
         var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolsaRex", "SolsaRex.Service", "Logs");
         var otherLog = Path.Combine(logDir, $"test-{requestId}.ndjson");
+        Directory.CreateDirectory(logDir);
         File.WriteAllText(otherLog, $$"""{"tsUtc":"2026-01-01T00:00:00Z","level":"error","source":"Test","message":"other {{requestId}}"}""" + "\n");
         try
         {
