@@ -19,7 +19,7 @@ done
 
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
-  Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+  Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp -noreset >/dev/null 2>&1 &
   trap 'kill $! 2>/dev/null' EXIT
 fi
 
