@@ -53,7 +53,7 @@ public sealed class ConfigRulesTests
         Assert.Equal(new PrinterRoleResolver.PrinterTarget("KITCHEN", "KOT", "KitchenPrinter"), Resolve("KITCHEN"));
         Assert.Equal(new PrinterRoleResolver.PrinterTarget("receipt", "RECEIPT", "ReceiptPrinter"), Resolve("receipt"));
         Assert.Equal(new PrinterRoleResolver.PrinterTarget("BAR", "RECEIPT", "ReceiptPrinter"), Resolve("BAR"));
-        Assert.Equal(new PrinterRoleResolver.PrinterTarget("", "RECEIPT", "ReceiptPrinter"), Resolve(""));
+        Assert.Equal(new PrinterRoleResolver.PrinterTarget("BILL", "RECEIPT", "ReceiptPrinter"), Resolve(""));
         Assert.Equal("RECEIPT", Resolve("BILL").LogicalName);
     }
 

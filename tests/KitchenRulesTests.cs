@@ -41,14 +41,20 @@ public sealed class KitchenRulesTests
             new { sku = "B", name = "Fries", qty = "1" },
             new { name = "Tea", quantity = "1" },
             new { name = "Soup", quantity = "3" },
-            new { name = "Water", quantity = "1" }));
+            new { name = "Water", quantity = "1" },
+            new { sku = 7, name = "Cola", quantity = "1" },
+            new { sku = "D", name = "Dumpling", quantity = "2" },
+            new { sku = "D", name = "Dumpling", quantity = "1" }));
 
         var job = await PrintAsync(Receipt(invoice,
             new { sub_sku = "S1", sku = "Z", name = "Burger (large)", quantity = "2" },
             new { sku = "B", name = "Fries (salted)", qty = 1.5 },
             new { name = "TEA", quantity = 1 },
             new { name = "Soup", quantity = "1" },
-            new { name = "Cake", quantity = "2" }));
+            new { name = "Cake", quantity = "2" },
+            new { sku = 7, name = "Cola", quantity = "2" },
+            new { sku = "D", name = "Dumpling", quantity = "2" },
+            new { sku = "D", name = "Dumpling", quantity = "2" }));
 
         Assert.Equal(PrintModePreference.Delta, job.DefaultPrintMode);
         Assert.Equal(job.PreviewText, job.DeltaPreviewText);
@@ -57,6 +63,10 @@ public sealed class KitchenRulesTests
         Assert.Contains("1) Fries (salted)\n   Qty : 0.5\n", delta);
         Assert.Contains("2) Soup\n   Qty : -2.00\n", delta);
         Assert.Contains("3) Cake\n   Qty : 2.00\n", delta);
+        Assert.Contains("4) Cola\n   Qty : 1.00\n", delta);
+        // Lines that share a key are compared by their sums: 3, then 4 dumplings.
+        Assert.Contains("5) Dumpling\n   Qty : 1.00\n", delta);
+        Assert.DoesNotContain("6)", delta);
         Assert.DoesNotContain("Burger", delta);
         Assert.DoesNotContain("Tea", delta, StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("Water", delta);

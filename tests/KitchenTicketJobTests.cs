@@ -20,7 +20,7 @@ public sealed class KitchenTicketJobTests
             payload = new
             {
                 role = "KOT",
-                data = new { invoice_no = invoice, table_name = "T5", lines = lines.Select(l => new { sku = l.Sku, name = l.Name, quantity = l.Qty }) }
+                data = new { invoice_no = invoice, table_name = "T5", service_staff = "Ann", lines = lines.Select(l => new { sku = l.Sku, name = l.Name, quantity = l.Qty }) }
             }
         });
 
@@ -42,6 +42,7 @@ public sealed class KitchenTicketJobTests
         var ticket = Text(service.Documents("KitchenPrinter").Single());
         Assert.Contains("KOT", ticket);
         Assert.Contains("INVOICE NO.: K-1", ticket);
+        Assert.Contains("Staff: Ann", ticket);
         Assert.Contains("1) Burger\n   Qty : 2\n", ticket);
         Assert.Contains("2) Fries\n   Qty : 1\n", ticket);
         Assert.EndsWith("\u001DVA ", ticket);

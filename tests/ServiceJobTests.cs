@@ -5,6 +5,7 @@
  */
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -67,6 +68,11 @@ public sealed class ServiceJobTests
         Assert.Equal("r1", log[0].GetProperty("requestId").GetString());
         Assert.False(log[6].GetProperty("parsed").GetBoolean());
         Assert.Equal("not json", log[6].GetProperty("raw").GetString());
+
+        // A page of another site may not connect.
+        using var foreign = new ClientWebSocket();
+        foreign.Options.SetRequestHeader("Origin", "http://shop.other.example");
+        await Assert.ThrowsAsync<WebSocketException>(() => foreign.ConnectAsync(new Uri("ws://localhost:6441/"), CancellationToken.None));
     }
 
     [Fact]
@@ -88,6 +94,9 @@ public sealed class ServiceJobTests
         Assert.Equal(HttpStatusCode.NoContent, answer.StatusCode);
         Assert.Equal("http://localhost:3000", answer.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Contains("POST", answer.Headers.GetValues("Access-Control-Allow-Methods").Single());
+        var lookAlike = new HttpRequestMessage(HttpMethod.Options, "/health.json");
+        lookAlike.Headers.Add("Origin", "http://localhost.other.example");
+        Assert.False((await service.Http.SendAsync(lookAlike)).Headers.Contains("Access-Control-Allow-Origin"));
 
         Assert.Equal(HttpStatusCode.NotFound, (await service.Http.GetAsync("/no-such-page")).StatusCode);
     }
@@ -123,6 +132,13 @@ public sealed class ServiceJobTests
         Assert.Equal(HttpStatusCode.OK, (await service.Http.PostAsync("/config", Json(whole))).StatusCode);
         Assert.Equal("KOT", ReceiptPrinterOf(service));
 
+        // A config file that cannot be read is not saved over.
+        using (new FileStream(service.ConfigPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, (await service.Http.PostAsync("/config", Json("""{"kotPrinter":"KitchenPrinter"}"""))).StatusCode);
+        }
+        Assert.Equal(2, JsonNode.Parse(File.ReadAllText(service.ConfigPath))!["printers"]!.AsArray().Count);
+
         var validation = JsonDocument.Parse(await (await service.Http.PostAsync("/config/validate", Json(broken))).Content.ReadAsStringAsync()).RootElement;
         Assert.False(validation.GetProperty("isValid").GetBoolean());
         Assert.Single(validation.GetProperty("errors").EnumerateArray());
@@ -139,6 +155,9 @@ public sealed class ServiceJobTests
         Assert.Equal(HttpStatusCode.Forbidden, (await remote.GetAsync("/config")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await remote.PostAsync("/config/validate", Json(broken))).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await remote.GetAsync("/config/preview")).StatusCode);
+        var fromOtherSite = new HttpRequestMessage(HttpMethod.Post, "/config/validate") { Content = Json(broken) };
+        fromOtherSite.Headers.Add("Origin", "http://shop.other.example");
+        Assert.Equal(HttpStatusCode.Forbidden, (await service.Http.SendAsync(fromOtherSite)).StatusCode);
     }
 
     [Fact]
@@ -146,7 +165,8 @@ public sealed class ServiceJobTests
     {
         await using var service = await RunningService.StartAsync();
 
-        File.WriteAllText(service.ConfigPath, File.ReadAllText(service.ConfigPath).Replace("\"receiptPrinter\":\"RECEIPT\"", "\"receiptPrinter\":\"KOT\""));
+        // Saved with a byte-order mark, as Windows editors do.
+        File.WriteAllText(service.ConfigPath, File.ReadAllText(service.ConfigPath).Replace("\"receiptPrinter\":\"RECEIPT\"", "\"receiptPrinter\":\"KOT\""), new UTF8Encoding(true));
         await service.WaitUntilAsync(() => ReceiptPrinterOf(service) == "KOT", "the edit to be applied");
 
         File.WriteAllText(service.ConfigPath, "{ broken");

@@ -502,11 +502,11 @@ public sealed partial class ConfigManager : IHostedService, IDisposable
             try
             {
                 // FileShare.ReadWrite lets the file open while another process still has it open
-                // for writing.
+                // for writing. A leading UTF-8 byte-order mark is dropped.
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using var ms = new MemoryStream();
                 await fs.CopyToAsync(ms, ct);
-                return Encoding.UTF8.GetString(ms.ToArray());
+                return Encoding.UTF8.GetString(ms.ToArray()).TrimStart('\uFEFF');
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
             {

@@ -1255,6 +1255,7 @@ CREATE TABLE IF NOT EXISTS bill_state (
         }
 
         var previousQtyByLine = BuildLineQtyMap(previousLines);
+        var currentQtyByLine = BuildLineQtyMap(currentLines);
         var deltaLines = new System.Text.Json.Nodes.JsonArray();
         // The keys of lines that made it into the delta; the invoice_data filter below uses them
         // to keep matching lines.
@@ -1278,7 +1279,14 @@ CREATE TABLE IF NOT EXISTS bill_state (
                 continue;
             }
 
-            var currentQty = GetLineQuantity(lineObj);
+            // Lines that share a key are compared by their summed quantities; once the key is in the
+            // delta, its later lines are skipped.
+            if (includedLineKeys.Contains(key))
+            {
+                continue;
+            }
+
+            var currentQty = currentQtyByLine[key];
             // An item new to the order has no previous quantity and keeps its full quantity.
             // Example: previous Burger 2 and current 3 give +1; current 1 gives -1, kept as a
             // negative line. Items missing from the current lines are never visited, so they
@@ -1350,7 +1358,7 @@ CREATE TABLE IF NOT EXISTS bill_state (
 
     /// <summary>
     /// Maps each line key to its quantity, matching keys case-insensitively. When a key repeats,
-    /// the later line overwrites the earlier one, and keyless lines are skipped.
+    /// the quantities of its lines are added up, and keyless lines are skipped.
     /// </summary>
     private static Dictionary<string, decimal> BuildLineQtyMap(System.Text.Json.Nodes.JsonArray lines)
     {
@@ -1368,23 +1376,24 @@ CREATE TABLE IF NOT EXISTS bill_state (
                 continue;
             }
 
-            map[key] = GetLineQuantity(lineObj);
+            map[key] = map.GetValueOrDefault(key) + GetLineQuantity(lineObj);
         }
 
         return map;
     }
 
     /// <summary>
-    /// Uses sub_sku, then sku, then name. Only a missing or null sub_sku falls through, so an empty
-    /// sub_sku yields an empty key, which the callers treat as keyless.
+    /// Uses sub_sku, then sku, then name; a number is read as its text. Only a missing or null
+    /// sub_sku falls through, so an empty sub_sku yields an empty key, which the callers treat as
+    /// keyless.
     /// </summary>
     private static string GetLineKey(System.Text.Json.Nodes.JsonObject line)
     {
-        var primaryKey = line["sub_sku"]?.GetValue<string?>();
+        var primaryKey = line["sub_sku"]?.ToString();
         if (primaryKey is null)
         {
-            primaryKey = line["sku"]?.GetValue<string?>()
-                ?? line["name"]?.GetValue<string?>()
+            primaryKey = line["sku"]?.ToString()
+                ?? line["name"]?.ToString()
                 ?? string.Empty;
         }
 

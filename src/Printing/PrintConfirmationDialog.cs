@@ -34,7 +34,7 @@ internal static class PrintConfirmationDialog
 
     /// <summary>
     /// Gets the directory for print confirmation request/result files.
-    /// Creates the directory if it doesn't exist and grants authenticated users access.
+    /// Creates the directory if it doesn't exist and grants authenticated users read access.
     /// </summary>
     private static string GetPrintConfirmDirectory()
     {
@@ -49,7 +49,7 @@ internal static class PrintConfirmationDialog
                 var security = dirInfo.GetAccessControl();
                 security.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                    FileSystemRights.Modify,
+                    FileSystemRights.ReadAndExecute,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow));
@@ -144,9 +144,9 @@ internal static class PrintConfirmationDialog
                     FullPreview = fullPreviewText
                 };
                 File.WriteAllText(requestPath, JsonSerializer.Serialize(request));
-                TryGrantAuthenticatedUsersModifyAccess(requestPath, "ShowConfirmationDetailed.RequestAcl");
+                TryGrantAuthenticatedUsersAccess(requestPath, FileSystemRights.Read, "ShowConfirmationDetailed.RequestAcl");
                 File.WriteAllText(resultPath, string.Empty);
-                TryGrantAuthenticatedUsersModifyAccess(resultPath, "ShowConfirmationDetailed.ResultAcl");
+                TryGrantAuthenticatedUsersAccess(resultPath, FileSystemRights.Write, "ShowConfirmationDetailed.ResultAcl");
 
                 if (!UserSessionProcess.LaunchAndWait(requestPath, resultPath, out var serviceHelperExitCode, ServiceHelperTimeoutMs))
                 {
@@ -174,7 +174,9 @@ internal static class PrintConfirmationDialog
 
                 if (TryParseHelperResult(helperResult, out var helperApproved, out var parsedMode))
                 {
-                    return helperApproved
+                    // Other users may write to the result file, so an approval counts only when the
+                    // helper's own exit code says approved too.
+                    return helperApproved && serviceHelperExitCode == HelperExitApproved
                         ? (true, "approved", null, parsedMode)
                         : (false, "cancelled", null, parsedMode);
                 }
@@ -247,7 +249,7 @@ internal static class PrintConfirmationDialog
         return false;
     }
 
-    private static void TryGrantAuthenticatedUsersModifyAccess(string path, string stage)
+    private static void TryGrantAuthenticatedUsersAccess(string path, FileSystemRights rights, string stage)
     {
         try
         {
@@ -255,7 +257,7 @@ internal static class PrintConfirmationDialog
             var security = fileInfo.GetAccessControl();
             security.AddAccessRule(new FileSystemAccessRule(
                 new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                FileSystemRights.Modify,
+                rights,
                 AccessControlType.Allow));
             fileInfo.SetAccessControl(security);
         }

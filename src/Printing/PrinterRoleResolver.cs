@@ -27,7 +27,7 @@ public sealed class PrinterRoleResolver
   {
     var normalized = (role ?? string.Empty).Trim();
     if (string.IsNullOrWhiteSpace(normalized) || normalized.Equals("BILL", StringComparison.OrdinalIgnoreCase))
-      return ResolveReceiptPrinter(role ?? "BILL");
+      return ResolveReceiptPrinter("BILL");
 
     if (normalized.Equals("KOT", StringComparison.OrdinalIgnoreCase))
     {

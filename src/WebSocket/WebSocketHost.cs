@@ -231,7 +231,16 @@ public sealed class WebSocketHost : IHostedService
                 return;
             }
             var origin = NormalizeOriginHeader(context.Request.Headers["Origin"]);
-            // Allow all origins (WebSocket clients may use any or no Origin).
+            // Clients that send no Origin (not browsers) may connect; a browser page must come from
+            // an allowed origin.
+            var rawOrigin = context.Request.Headers["Origin"];
+            if (!string.IsNullOrEmpty(rawOrigin) && !IsAllowedOrigin(rawOrigin, context.Request))
+            {
+                _logger.LogWarning("Refused WebSocket connection from {Remote} with Origin {Origin}.", remote, rawOrigin);
+                context.Response.StatusCode = 403;
+                context.Response.Close();
+                return;
+            }
             var wsContext = await context.AcceptWebSocketAsync(subProtocol: null);
             var socket = wsContext.WebSocket;
             var connectionId = Guid.NewGuid();
@@ -257,8 +266,7 @@ public sealed class WebSocketHost : IHostedService
         
         // Add CORS headers for the web POS sites
         var origin = context.Request.Headers["Origin"];
-        if (!string.IsNullOrEmpty(origin) && (origin.EndsWith("pos-portal.example", StringComparison.OrdinalIgnoreCase) || 
-             origin.Contains("localhost")))
+        if (IsAllowedOrigin(origin, context.Request))
         {
             context.Response.Headers["Access-Control-Allow-Origin"] = origin;
             context.Response.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
@@ -711,10 +719,27 @@ public sealed class WebSocketHost : IHostedService
     {
         var remoteEndPoint = request.RemoteEndPoint;
         if (remoteEndPoint == null) return false;
+        // A page of another site, opened in a browser on this machine, also comes from loopback;
+        // its Origin tells it apart.
+        var origin = request.Headers["Origin"];
+        if (!string.IsNullOrEmpty(origin) && !IsAllowedOrigin(origin, request)) return false;
         var address = remoteEndPoint.Address;
         return address.Equals(IPAddress.Loopback) || 
                address.Equals(IPAddress.IPv6Loopback) ||
                address.Equals(IPAddress.Parse("127.0.0.1"));
+    }
+
+    /// <summary>
+    /// The web POS sites (pos-portal.example and its subdomains), pages from localhost, and the
+    /// service's own pages.
+    /// </summary>
+    private static bool IsAllowedOrigin(string? origin, HttpListenerRequest request)
+    {
+        if (!Uri.TryCreate(origin, UriKind.Absolute, out var uri)) return false;
+        return uri.Host.Equals("pos-portal.example", StringComparison.OrdinalIgnoreCase) ||
+               uri.Host.EndsWith(".pos-portal.example", StringComparison.OrdinalIgnoreCase) ||
+               uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
+               uri.Authority.Equals(request.Url?.Authority, StringComparison.OrdinalIgnoreCase);
     }
     
     private async Task WriteConfigUIAsync(HttpListenerContext context, CancellationToken ct)
@@ -1521,7 +1546,16 @@ public sealed class WebSocketHost : IHostedService
                 string currentJson = "{}";
                 if (File.Exists(snapshot.Path))
                 {
-                    try { currentJson = await File.ReadAllTextAsync(snapshot.Path, ct); } catch { }
+                    try { currentJson = await File.ReadAllTextAsync(snapshot.Path, ct); }
+                    catch (Exception ex)
+                    {
+                        // Saving over a config that could not be read would drop its other printers and settings.
+                        context.Response.StatusCode = 500;
+                        context.Response.ContentType = "application/json; charset=utf-8";
+                        var error = JsonSerializer.Serialize(new ConfigValidationResult(false, new[] { "Failed to read config file: " + ex.Message }), _jsonOptions);
+                        await WriteBodyAsync(context, error + "\n", ct);
+                        return;
+                    }
                 }
                 
                 // Map kot-printer -> OrderPrinters["kitchen"] and update the KOT printer entry in Printers.

@@ -38,6 +38,11 @@ internal sealed class KotSlimLayout : IReceiptLayout
             yield return new TextLine(tableLine!, align: Align.Center);
         }
 
+        if (!string.IsNullOrWhiteSpace(staffLine))
+        {
+            yield return new TextLine(staffLine!, align: Align.Center);
+        }
+
         if (!string.IsNullOrWhiteSpace(model.ServiceType))
         {
             var serviceLabel = string.IsNullOrWhiteSpace(model.ServiceTypeLabel)
