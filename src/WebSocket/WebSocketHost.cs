@@ -233,10 +233,9 @@ public sealed class WebSocketHost : IHostedService
             var origin = NormalizeOriginHeader(context.Request.Headers["Origin"]);
             // Clients that send no Origin (not browsers) may connect; a browser page must come from
             // an allowed origin.
-            var rawOrigin = context.Request.Headers["Origin"];
-            if (!string.IsNullOrEmpty(rawOrigin) && !IsAllowedOrigin(rawOrigin, context.Request))
+            if (IsFromOtherSite(context.Request))
             {
-                _logger.LogWarning("Refused WebSocket connection from {Remote} with Origin {Origin}.", remote, rawOrigin);
+                _logger.LogWarning("Refused WebSocket connection from {Remote} with Origin {Origin}.", remote, context.Request.Headers["Origin"]);
                 context.Response.StatusCode = 403;
                 context.Response.Close();
                 return;
@@ -719,10 +718,8 @@ public sealed class WebSocketHost : IHostedService
     {
         var remoteEndPoint = request.RemoteEndPoint;
         if (remoteEndPoint == null) return false;
-        // A page of another site, opened in a browser on this machine, also comes from loopback;
-        // its Origin tells it apart.
-        var origin = request.Headers["Origin"];
-        if (!string.IsNullOrEmpty(origin) && !IsAllowedOrigin(origin, request)) return false;
+        // A page of another site, opened in a browser on this machine, also comes from loopback.
+        if (IsFromOtherSite(request)) return false;
         var address = remoteEndPoint.Address;
         return address.Equals(IPAddress.Loopback) || 
                address.Equals(IPAddress.IPv6Loopback) ||
@@ -740,6 +737,15 @@ public sealed class WebSocketHost : IHostedService
                uri.Host.EndsWith(".pos-portal.example", StringComparison.OrdinalIgnoreCase) ||
                uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
                uri.Authority.Equals(request.Url?.Authority, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// True when the request names an Origin that is not allowed: a browser page of another site.
+    /// </summary>
+    private static bool IsFromOtherSite(HttpListenerRequest request)
+    {
+        var origin = request.Headers["Origin"];
+        return !string.IsNullOrEmpty(origin) && !IsAllowedOrigin(origin, request);
     }
     
     private async Task WriteConfigUIAsync(HttpListenerContext context, CancellationToken ct)
