@@ -3,10 +3,9 @@ using System.Text.Json.Serialization;
 namespace SolsaRex.Service.Health;
 
 /// <summary>
-/// SPEC-015 §3.7: THE response shape — the single, truthful readout an operator or remote
-/// service inspects after the fact. Uptime, WS listening state, resolved paths, printer/queue
-/// state, last error, the supported-features surface, and the loaded config enriched with the
-/// SPEC-014 <c>overridden_fields</c> annotation.
+/// The health page's answer: the readout an operator or remote service inspects after the fact.
+/// Uptime, WS listening state, resolved paths, printer/queue state, last error, the
+/// supported-features surface, and the loaded config's status.
 /// </summary>
 public sealed record HealthSnapshot(
     [property: JsonPropertyName("service_version")] string ServiceVersion,
@@ -30,7 +29,8 @@ public sealed record PathsSnapshot(
     [property: JsonPropertyName("log_dir")] string LogDir);
 
 /// <summary>
-/// One-to-one mirror of a SPEC-014 EffectivePrinter row for the <c>printers[]</c> array.
+/// One configured printer in the <c>printers[]</c> array: its logical name, configured and resolved
+/// device, and whether that device exists.
 /// </summary>
 public sealed record PrinterSnapshot(
     [property: JsonPropertyName("logical_name")] string LogicalName,
