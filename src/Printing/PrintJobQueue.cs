@@ -69,7 +69,7 @@ public sealed class PrintJobQueue
     // RoleAdded; the loser returns the stored channel and discards its own.
     if (_channels.TryAdd(role, created))
     {
-      try { RoleAdded?.Invoke(role); } catch { /* خطأ المستمع لا يوقف الطابور */ }
+      try { RoleAdded?.Invoke(role); } catch { /* A listener that throws does not stop the queue. */ }
       return created;
     }
 
