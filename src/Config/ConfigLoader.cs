@@ -211,7 +211,7 @@ public sealed class ConfigLoader
             return overridePath;
         }
 
-        return Path.Combine(AppContext.BaseDirectory, "solsarex.config.json");
+        return Path.Combine(AppContext.BaseDirectory, DefaultConfigFileName);
     }
 
     private void RebuildLookups()
