@@ -1628,8 +1628,7 @@ public sealed class WebSocketHost : IHostedService
     private async Task HandleTestPreviewAsync(HttpListenerContext context, CancellationToken ct)
     {
         var body = await ReadBodyAsync(context, ct);
-        string? json = body;
-        using var doc = JsonDocument.Parse(json ?? "{}");
+        using var doc = JsonDocument.Parse(body);
         var root = doc.RootElement;
         var layoutStyle = root.TryGetProperty("layout", out var l) ? l.GetString() ?? "production" : "production";
         var charPerLine = root.TryGetProperty("charPerLine", out var c) ? (int.TryParse(c.GetRawText(), out var i) ? i : 42) : 42;
@@ -1641,7 +1640,7 @@ public sealed class WebSocketHost : IHostedService
         
         var previewText = BuildSampleReceiptPreview(charPerLine, layoutStyle, kotSettings);
         // Log preview text length to help debug empty/missing output from the receipt preview builder
-        _logger.LogInformation("HandleTestPreviewAsync: generated preview text (length {Len})", previewText?.Length ?? 0);
+        _logger.LogInformation("HandleTestPreviewAsync: generated preview text (length {Len})", previewText.Length);
         var confirmed = PrintConfirmationDialog.ShowConfirmationDetailed("KITCHEN", "TEST PRINTER", "Test preview from SolsaRex Config.", previewText);
         _logger.LogInformation("HandleTestPreviewAsync: dialog result approved={Approved}, status={Status}", confirmed.approved, confirmed.status);
         if (!confirmed.approved && !string.Equals(confirmed.status, "cancelled", StringComparison.OrdinalIgnoreCase))
@@ -1999,8 +1998,7 @@ window.onclick = function(event) {
         try
         {
             var body = await ReadBodyAsync(context, ct);
-            var json = body;
-            using var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             var layout = root.TryGetProperty("layout", out var l) ? l.GetString() : "production";
             var charPerLine = root.TryGetProperty("charPerLine", out var c) ? c.GetRawText() : "42";
@@ -2031,7 +2029,7 @@ window.onclick = function(event) {
                         new { name = "Test Item 2 (Bulk)", qty = "10" }
                     }
                 }
-            }, (JsonSerializerOptions?)null);
+            });
             
             var req = new SolsaRex.Service.Messaging.RequestDto
             {
