@@ -1572,7 +1572,7 @@ CREATE TABLE IF NOT EXISTS bill_records (
 
     private static string HtmlToText(string? html)
     {
-        return Helpers.TextSanitizer.Clean(html);
+        return TextSanitizer.Clean(html);
     }
 
     /// <summary>

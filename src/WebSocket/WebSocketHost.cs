@@ -545,7 +545,7 @@ public sealed class WebSocketHost : IHostedService
                 }
                 var json = Encoding.UTF8.GetString(ms.ToArray());
                 // Only log full payload when interactive (avoid huge logs in production). Use Debug for full payload, Information for summary.
-                if (System.Environment.UserInteractive)
+                if (Environment.UserInteractive)
                 {
                     _logger.LogInformation("Received message id={ConnectionId}: {Json}", connectionId, Truncate(json, 2048));
                 }
@@ -1381,7 +1381,7 @@ public sealed class WebSocketHost : IHostedService
         // Keep the preview style stable to the common print styles used by SolsaRex.
         var safeLayout = layoutStyle == "slim" || layoutStyle == "minimal" || layoutStyle == "detailed" || layoutStyle == "columns" || layoutStyle == "production" || layoutStyle == "android_default" ? layoutStyle : "slim";
         var isAndroidDefault = safeLayout == "android_default";
-        var model = new SolsaRex.Service.Printing.Layout.ReceiptModel(
+        var model = new ReceiptModel(
             "MELVOTRO RESTAURANT",
             "INV-10342",
             "2026-01-31 18:22",
@@ -1393,12 +1393,12 @@ public sealed class WebSocketHost : IHostedService
             "Dine In",
             new[]
             {
-                new SolsaRex.Service.Printing.Layout.ReceiptItem("Chicken Kottu Roti (Large) – Extra spicy + extra cheese", "1"),
-                new SolsaRex.Service.Printing.Layout.ReceiptItem("Devilled Chicken (Double portion)", "2"),
-                new SolsaRex.Service.Printing.Layout.ReceiptItem("Vegetable Spring Rolls (6 pcs)", "3"),
-                new SolsaRex.Service.Printing.Layout.ReceiptItem("Chicken Fried Rice (Seafood mix)", "1"),
-                new SolsaRex.Service.Printing.Layout.ReceiptItem("Iced Lemon Tea (No sugar)", "2"),
-                new SolsaRex.Service.Printing.Layout.ReceiptItem("Special instruction: NO ONION / NO GARLIC", "")
+                new ReceiptItem("Chicken Kottu Roti (Large) – Extra spicy + extra cheese", "1"),
+                new ReceiptItem("Devilled Chicken (Double portion)", "2"),
+                new ReceiptItem("Vegetable Spring Rolls (6 pcs)", "3"),
+                new ReceiptItem("Chicken Fried Rice (Seafood mix)", "1"),
+                new ReceiptItem("Iced Lemon Tea (No sugar)", "2"),
+                new ReceiptItem("Special instruction: NO ONION / NO GARLIC", "")
             },
             null,
             null,
@@ -1422,7 +1422,7 @@ public sealed class WebSocketHost : IHostedService
             "0003",
             isAndroidDefault ? "+94 77 123 4567" : null,
             isAndroidDefault ? "Guest requested 10 min hold" : null);
-        return SolsaRex.Service.Printing.Layout.ReceiptPreviewText.Build(model, "KOT", width, safeLayout);
+        return ReceiptPreviewText.Build(model, "KOT", width, safeLayout);
     }
     private async Task HandleConfigPreviewAsync(HttpListenerContext context, CancellationToken ct)
     {
@@ -2031,7 +2031,7 @@ window.onclick = function(event) {
                 }
             });
             
-            var req = new SolsaRex.Service.Messaging.RequestDto
+            var req = new RequestDto
             {
                 Type = "print-receipt",
                 RequestId = "test-" + Guid.NewGuid().ToString("N").Substring(0, 8),
