@@ -707,7 +707,7 @@ public sealed partial class ConfigManager : IHostedService, IDisposable
         var overridePath = Environment.GetEnvironmentVariable("SOLSAREX_CONFIG_PATH");
         // An override that is set but names no existing file is not used here, but
         // ResolveExpectedConfigPath still returns it when no candidate exists.
-        if (!string.IsNullOrWhiteSpace(overridePath) && File.Exists(overridePath!))
+        if (!string.IsNullOrWhiteSpace(overridePath) && File.Exists(overridePath))
         {
             return overridePath;
         }
@@ -734,7 +734,7 @@ public sealed partial class ConfigManager : IHostedService, IDisposable
         var overridePath = Environment.GetEnvironmentVariable("SOLSAREX_CONFIG_PATH");
         if (!string.IsNullOrWhiteSpace(overridePath))
         {
-            return overridePath!;
+            return overridePath;
         }
 
         return Path.Combine(GetExecutableDirectory(), DefaultConfigFileName);

@@ -848,11 +848,11 @@ public sealed class MessageDispatcher
             // key, then config path. When a hint is given but matches no config, config stays
             // null.
             config = !string.IsNullOrWhiteSpace(printerNameHint)
-                ? _configManager.GetPrinter(printerNameHint!)
+                ? _configManager.GetPrinter(printerNameHint)
                 : !string.IsNullOrWhiteSpace(orderKey)
-                    ? _configManager.GetOrderPrinter(orderKey!)
+                    ? _configManager.GetOrderPrinter(orderKey)
                     : !string.IsNullOrWhiteSpace(printerConfigHint)
-                        ? _configManager.GetPrinter(printerConfigHint!)
+                        ? _configManager.GetPrinter(printerConfigHint)
                         : null;
         }
         else

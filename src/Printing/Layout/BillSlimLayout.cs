@@ -20,7 +20,7 @@ internal sealed class BillSlimLayout : IReceiptLayout
         {
             yield return new TextLine(
                 string.IsNullOrWhiteSpace(model.TicketLabel)
-                    ? model.TicketNumber!
+                    ? model.TicketNumber
                     : $"{model.TicketLabel}: {model.TicketNumber}",
                 align: Align.Left,
                 bold: true,

@@ -34,7 +34,7 @@ internal sealed class KotProductionLayout : IReceiptLayout
         if (settings.ShowHeader && !string.IsNullOrWhiteSpace(model.HeaderText))
         {
             yield return new TextLine(
-                model.HeaderText!,
+                model.HeaderText,
                 align: Align.Center);
         }
 
@@ -87,7 +87,7 @@ internal sealed class KotProductionLayout : IReceiptLayout
         {
             yield return new TextLine(
                 string.IsNullOrWhiteSpace(model.TicketLabel)
-                    ? model.TicketNumber!
+                    ? model.TicketNumber
                     : $"{model.TicketLabel}: {model.TicketNumber}",
                 align: Align.Center,
                 bold: true,

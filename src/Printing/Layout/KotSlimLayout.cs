@@ -14,7 +14,7 @@ internal sealed class KotSlimLayout : IReceiptLayout
         if (!string.IsNullOrWhiteSpace(model.HeaderText))
         {
             yield return new TextLine(
-                model.HeaderText!,
+                model.HeaderText,
                 align: Align.Center,
                 bold: true);
         }
@@ -35,12 +35,12 @@ internal sealed class KotSlimLayout : IReceiptLayout
 
         if (!string.IsNullOrWhiteSpace(tableLine))
         {
-            yield return new TextLine(tableLine!, align: Align.Center);
+            yield return new TextLine(tableLine, align: Align.Center);
         }
 
         if (!string.IsNullOrWhiteSpace(staffLine))
         {
-            yield return new TextLine(staffLine!, align: Align.Center);
+            yield return new TextLine(staffLine, align: Align.Center);
         }
 
         if (!string.IsNullOrWhiteSpace(model.ServiceType))
@@ -73,7 +73,7 @@ internal sealed class KotSlimLayout : IReceiptLayout
         {
             yield return new TextLine(
                 string.IsNullOrWhiteSpace(model.TicketLabel)
-                    ? model.TicketNumber!
+                    ? model.TicketNumber
                     : $"{model.TicketLabel}: {model.TicketNumber}",
                 align: Align.Center,
                 bold: true,

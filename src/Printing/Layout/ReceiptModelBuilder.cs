@@ -159,11 +159,11 @@ internal static class ReceiptModelBuilder
             var combinedName = name ?? string.Empty;
             if (!string.IsNullOrWhiteSpace(desc))
             {
-                combinedName = $"{combinedName} - {desc!.Trim()}";
+                combinedName = $"{combinedName} - {desc.Trim()}";
             }
             if (!string.IsNullOrWhiteSpace(sellNote))
             {
-                combinedName = $"{combinedName} - {sellNote!.Trim()}";
+                combinedName = $"{combinedName} - {sellNote.Trim()}";
             }
 
             // Description and note are also stored on their own, trimmed, besides being folded
@@ -175,15 +175,15 @@ internal static class ReceiptModelBuilder
                 UnitPrice: string.IsNullOrWhiteSpace(unitPrice) ? null : unitPrice,
                 LineTotal: string.IsNullOrWhiteSpace(lineTotal) ? null : lineTotal,
                 IsDetail: false,
-                Description: string.IsNullOrWhiteSpace(desc) ? null : desc!.Trim(),
-                Note: string.IsNullOrWhiteSpace(sellNote) ? null : sellNote!.Trim()));
+                Description: string.IsNullOrWhiteSpace(desc) ? null : desc.Trim(),
+                Note: string.IsNullOrWhiteSpace(sellNote) ? null : sellNote.Trim()));
         }
 
         if (!string.IsNullOrWhiteSpace(additionalNotes))
         {
             // CRLF is replaced first so it counts as one break rather than two; any lone CR left
             // over is then treated as a break too.
-            var normalized = additionalNotes!.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+            var normalized = additionalNotes.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
             var notes = normalized.Split('\n');
             foreach (var rawNote in notes)
             {
