@@ -182,11 +182,11 @@ public sealed class EscPosPrinter
         }
 
         // GS v 0 (raster bit image)
-        var m = (byte)(widthBytes & 0xFF);
+        var xl = (byte)(widthBytes & 0xFF);
         var xh = (byte)((widthBytes >> 8) & 0xFF);
         var yl = (byte)(height & 0xFF);
         var yh = (byte)((height >> 8) & 0xFF);
-        var header = new byte[] { 0x1D, 0x76, 0x30, 0x00, m, xh, yl, yh };
+        var header = new byte[] { 0x1D, 0x76, 0x30, 0x00, xl, xh, yl, yh };
 
         return BuildCommand(header, data);
     }
