@@ -31,7 +31,7 @@ internal static class ReceiptModelBuilder
     {
         // Key order sets precedence: when both display_name and business_name hold text,
         // display_name wins, and a whitespace-only display_name falls through to business_name.
-        var locationName = PickFirst(data, "display_name", "business_name", "location_name", "business");
+        var businessName = PickFirst(data, "display_name", "business_name", "location_name", "business");
         var headerText   = PickFirst(data, "header_text");
 
         var docNumber = PickFirst(data, "invoice_no", "invoice_number", "receipt_number");
@@ -90,7 +90,7 @@ internal static class ReceiptModelBuilder
         // BusinessName is the only text field forced to a non-null value, and the role argument is
         // stored as Role.
         return new ReceiptModel(
-            BusinessName: locationName ?? string.Empty,
+            BusinessName: businessName ?? string.Empty,
             InvoiceNumber: docNumber,
             Date: date,
             TableLabel: tableLabel,
